@@ -22,16 +22,16 @@ namespace RabbitMQClient
                 var consumer = new EventingBasicConsumer(channel);
                 consumer.Received += (model, ea) =>
                 {
-                    var body = ea.Body;
+                    var body = ea.Body.ToArray();
                     var message = Encoding.UTF8.GetString(body);
                     Console.WriteLine(" [x] Received {0}", message);
-                    // Acks one delivery only (multiple: false); because noAck is false below,
+                    // Acks one delivery only (multiple: false); because autoAck is false below,
                     // unacked messages go back to the queue when the channel closes.
                     channel.BasicAck(ea.DeliveryTag, false);                   
                    
                 };
                 channel.BasicConsume(queue: appProperties.queueName,
-                                     noAck: false,
+                                     autoAck: false,
                                      consumer: consumer);
 
                 Console.WriteLine(" Press [enter] to exit.");
