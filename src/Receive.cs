@@ -9,9 +9,12 @@ namespace RabbitMQClient
     {
         public static void receive(AppProperties appProperties)
         {
-            // Only the plain connection fields are applied here; sslEnabled is never read, so this
-            // side connects without SSL even when publishing uses it.
             var factory = new ConnectionFactory() { HostName = appProperties.hostIP, Port = appProperties.port, UserName = appProperties.userName, Password = appProperties.password, VirtualHost = appProperties.vhost };
+            if (appProperties.sslEnabled == true)
+            {
+                factory.Ssl.Enabled = true;
+                factory.Ssl.ServerName = appProperties.hostIP;
+            }
             using (var connection = factory.CreateConnection())
             using (var channel = connection.CreateModel())
             {

@@ -24,7 +24,10 @@ namespace RabbitMQClient
 
                     var factory = new ConnectionFactory() { HostName = appProperties.hostIP, Port = appProperties.port, UserName = appProperties.userName, Password = appProperties.password, VirtualHost = appProperties.vhost };
                     if (appProperties.sslEnabled == true)
+                    {
                         factory.Ssl.Enabled = true;
+                        factory.Ssl.ServerName = appProperties.hostIP;
+                    }
 
                     using (var connection = factory.CreateConnection())
                     using (var channel = connection.CreateModel())

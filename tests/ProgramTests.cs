@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Linq;
 using System.Text;
+using System.Threading;
 using System.Xml.Linq;
 using Xunit;
 
@@ -78,6 +79,17 @@ namespace RabbitMQClient.Tests
             Assert.Equal(5u, channel.MessageCount(queueName));
         }
 
+        [Fact]
+        public void publishesAndReceivesOverTls()
+        {
+            var config = configWith(("enablessl", "true"), ("port", "5671"));
+
+            run(config, "1\n2\n");
+            Assert.Equal(2u, channel.MessageCount(queueName));
+
+            receive(config, 2);
+        }
+
         private static Process start(string config, string input)
         {
             var process = Process.Start(new ProcessStartInfo("dotnet", $"RabbitMQClient.dll \"{config}\"")
@@ -117,6 +129,8 @@ namespace RabbitMQClient.Tests
                     if (line.StartsWith(" [x] Received "))
                         received++;
                 }
+                // Each line is printed just before its ack is sent: Enter comes a moment later, as a reader's would.
+                Thread.Sleep(1000);
                 process.StandardInput.WriteLine();
                 process.StandardInput.Close();
                 process.WaitForExit();
