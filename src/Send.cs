@@ -54,8 +54,8 @@ namespace RabbitMQClient
                         if ((i % appProperties.batchsize) == 0)
                         {
                             Console.WriteLine("Written " + i + " messages");
-                            // Waits up to one minute; a timeout or nack is not checked here.
-                            channel.WaitForConfirms(TimeSpan.FromMinutes(1));
+                            // Waits up to one minute; a timeout or nack closes the channel and throws.
+                            channel.WaitForConfirmsOrDie(TimeSpan.FromMinutes(1));
                         }
                     }
                 }
