@@ -20,7 +20,7 @@ namespace RabbitMQClient
                 for (int i = 0; i < number; i++)
                 {
                     // Only OrderId and ClientId vary; ClientId is in 0..999999.
-                    var message = new Order() { OrderId = i, ClientId = random.Next(1000000), OfferCode = "badgers", ProductCode = "HGDHGDF", Quantity = 10, UnitPrice = (decimal)9.99 };
+                    var message = new Order() { OrderId = i, ClientId = random.Next(1000000), OfferCode = "badgers", ProductCode = "HGDHGDF", Quantity = 10, UnitPrice = 9.99m };
 
                     var factory = new ConnectionFactory() { HostName = appProperties.hostIP, Port = appProperties.port, UserName = appProperties.userName, Password = appProperties.password, VirtualHost = appProperties.vhost };
                     if (appProperties.sslEnabled == true)
