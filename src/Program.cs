@@ -1,7 +1,5 @@
 using System;
-using RabbitMQ.Client;
 using System.Configuration;
-using System.Security.Cryptography.X509Certificates;
 
 namespace RabbitMQClient
 {
